@@ -226,9 +226,7 @@ namespace BingMapsUpdateTool
 
                     this._thrdServ.Update(targetEntity);
 
-                    // This reads _geoName through the indexer, so a record without a name ends up
-                    // in the catch below, even though the update above has already been saved.
-                    log += "\r\n" + entityName + " (" + entity.Attributes[_geoName].ToString() + ") erfolgreich geupdatet";
+                    log += "\r\n" + entityName + " (" + name + ") erfolgreich geupdatet";
 
                 }
                 else
@@ -654,7 +652,7 @@ namespace BingMapsUpdateTool
             {
                 // The address is URL-escaped and the response is requested as XML ("o=xml"), which
                 // the tag lookups below depend on.
-                string requestedUrl = "https://dev.virtualearth.net/REST/v1/Locations?q=" + Uri.EscapeDataString(requestUrl) + "&o=xml&key=" + bingId;
+                string requestedUrl = System.Configuration.ConfigurationManager.AppSettings["BingMapsRestUrl"] + "?q=" + Uri.EscapeDataString(requestUrl) + "&o=xml&key=" + bingId;
 
                 xml.Load(requestedUrl);
 
