@@ -118,8 +118,6 @@ namespace BingMapsUpdateTool
             this.prgUpdate.Location = new System.Drawing.Point(12, 95);
             this.prgUpdate.Name = "prgUpdate";
             this.prgUpdate.Size = new System.Drawing.Size(400, 15);
-            this.prgUpdate.Style = System.Windows.Forms.ProgressBarStyle.Marquee;
-            this.prgUpdate.Visible = false;
             // 
             // lblUpdated
             // 

@@ -41,7 +41,7 @@ namespace BingMapsUpdateTool
 
         public void ShowProgress(bool show)
         {
-            prgUpdate.Visible = show;
+            prgUpdate.Style = show ? ProgressBarStyle.Marquee : ProgressBarStyle.Blocks;
         }
 
         public void UpdateCounter(string text)

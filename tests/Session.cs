@@ -47,7 +47,7 @@ namespace BingMapsUpdateTool.Tests
             if (cancel)
                 Form.btnCancel.PerformClick();
             DateTime end = DateTime.Now.AddSeconds(60);
-            while (!(Form.btnUpdate.Enabled && !Form.prgUpdate.Visible) && DateTime.Now < end)
+            while (!(Form.btnUpdate.Enabled && Form.prgUpdate.Style == ProgressBarStyle.Blocks) && DateTime.Now < end)
             {
                 Application.DoEvents();
                 foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm" && !_boxes.Contains(f)).ToList())
@@ -58,7 +58,7 @@ namespace BingMapsUpdateTool.Tests
                 }
                 Thread.Sleep(10);
             }
-            Assert.True(Form.btnUpdate.Enabled && !Form.prgUpdate.Visible, "the run did not end");
+            Assert.True(Form.btnUpdate.Enabled && Form.prgUpdate.Style == ProgressBarStyle.Blocks, "the run did not end: " + Form.txtLog.Text);
             return Form.txtLog.Text;
         }
 
@@ -70,6 +70,12 @@ namespace BingMapsUpdateTool.Tests
         public Entity Record(string entityName, string id)
         {
             return Records(entityName).Single(r => r.Id == new Guid(id));
+        }
+
+        // Sets the FieldDefinition of the "Bing Maps Config" record to the given entries.
+        public void SetFieldDefinition(string entries)
+        {
+            Service.Update(new Entity("donau_configuration", new Guid("cf000000-0000-0000-0000-000000000001")) { ["donau_value_str"] = "<FieldDefinition>" + entries + "</FieldDefinition>" });
         }
 
         public void Dispose()
