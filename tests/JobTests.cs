@@ -24,15 +24,21 @@ namespace BingMapsUpdateTool.Tests
         [Fact]
         public void StartOpensTheMainWindow()
         {
-            Thread start = new Thread(() => typeof(frmUpdate).Assembly.EntryPoint.Invoke(null, null));
+            Exception error = null;
+            Thread start = new Thread(() =>
+            {
+                try { typeof(frmUpdate).Assembly.EntryPoint.Invoke(null, null); }
+                catch (Exception e) { error = e; }
+            });
             start.Start();
             frmUpdate form = null;
-            for (int i = 0; i < 1000 && form == null; i++)
+            for (int i = 0; i < 1000 && form == null && error == null; i++)
             {
                 Thread.Sleep(10);
                 form = Application.OpenForms.OfType<frmUpdate>().FirstOrDefault(f => f != _session.Form);
             }
 
+            Assert.Null(error);
             Assert.NotNull(form);
             form.Invoke(new MethodInvoker(() =>
             {
@@ -76,9 +82,13 @@ namespace BingMapsUpdateTool.Tests
         {
             _session.Form.chkTestKey.Checked = true;
             Stopwatch watch = Stopwatch.StartNew();
+            long counted = 0, ended = 0;
+            _session.Form.lblUpdated.TextChanged += (sender, e) => counted = watch.ElapsedMilliseconds;
+            _session.Form.txtLog.TextChanged += (sender, e) => { if (_session.Form.txtLog.Text.EndsWith("Update beendet")) ended = watch.ElapsedMilliseconds; };
             string log = _session.Update("account");
 
-            Assert.True(watch.ElapsedMilliseconds >= 6 * 210);
+            // The pause follows each record, the last one too
+            Assert.True(ended - counted >= 200, (ended - counted) + " ms");
             Assert.Equal("6 / 6", _session.Form.lblUpdated.Text);
             // Records follow the query's order, city descending
             string[] names = Regex.Matches(log, @"account \((.*?)\) erfolgreich").Cast<Match>().Select(m => m.Groups[1].Value).ToArray();
