@@ -41,6 +41,7 @@ namespace BingMapsUpdateTool
 
         public void ShowProgress(bool show)
         {
+            // The bar stays visible, so that its window handle is made on the UI thread, as Invoke needs.
             prgUpdate.Style = show ? ProgressBarStyle.Marquee : ProgressBarStyle.Blocks;
         }
 

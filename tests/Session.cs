@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Configuration;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.ServiceModel;
@@ -21,14 +23,14 @@ namespace BingMapsUpdateTool.Tests
         private readonly BingMapsRestService _maps;
         public readonly OrganizationWebProxyClient Service;
         public readonly frmUpdate Form;
-        private readonly System.Collections.Generic.List<Form> _boxes = new System.Collections.Generic.List<Form>();
+        private readonly List<Form> _boxes = new List<Form>();
         public string MessageBoxText = "";
 
         public Session()
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
-            _crm = OrganizationService.Open(System.IO.Path.Combine(dir, "seed.xml"));
-            _maps = new BingMapsRestService(System.IO.Path.Combine(dir, "gazetteer.csv"));
+            _crm = OrganizationService.Open(Path.Combine(dir, "seed.xml"));
+            _maps = new BingMapsRestService(Path.Combine(dir, "gazetteer.csv"));
             Service = new OrganizationWebProxyClient(new Uri(ConfigurationManager.AppSettings["OrganizationServiceUrl"]), false);
             Service.HeaderToken = ConfigurationManager.AppSettings["AccessToken"];
             // The test thread calls the service itself, which the start's UI thread never does; a
@@ -52,6 +54,7 @@ namespace BingMapsUpdateTool.Tests
                 Application.DoEvents();
                 foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm" && !_boxes.Contains(f)).ToList())
                 {
+                    // Mono's message box form keeps its text in this field
                     _boxes.Add(box);
                     MessageBoxText += box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box) + "\n";
                     box.BeginInvoke(new MethodInvoker(box.Close));
