@@ -149,8 +149,9 @@ namespace ServerStandIns
         private Entity Project(Entity record, ICollection<string> columns)
         {
             Entity result = new Entity(record.LogicalName, record.Id);
+            string key = Key(record.LogicalName);
             foreach (KeyValuePair<string, object> a in record.Attributes)
-                if (columns == null || columns.Contains(a.Key) || a.Key == Key(record.LogicalName))
+                if (columns == null || columns.Contains(a.Key) || a.Key == key)
                     result[a.Key] = a.Value;
             return result;
         }
@@ -199,7 +200,8 @@ namespace ServerStandIns
             Meta(entityName);
             string[] columns = entity.Element("all-attributes") != null ? null : entity.Elements("attribute").Select(a => (string)a.Attribute("name")).ToArray();
             // Each row keeps the stored record beside its result, so that joins can use any attribute.
-            var rows = _records.Where(r => r.LogicalName == entityName && Matches(r, Filter(entity.Element("filter"))))
+            FilterExpression filter = Filter(entity.Element("filter"));
+            var rows = _records.Where(r => r.LogicalName == entityName && Matches(r, filter))
                 .Select(r => new { Record = r, Result = Project(r, columns) }).ToList();
 
             int linkCount = 0;
@@ -208,8 +210,9 @@ namespace ServerStandIns
                 string linkName = (string)link.Attribute("name");
                 string prefix = linkName + (++linkCount);
                 Meta(linkName);
+                FilterExpression linkFilter = Filter(link.Element("filter"));
                 rows = rows.SelectMany(row => _records
-                    .Where(l => l.LogicalName == linkName && Same(l.GetAttributeValue<object>((string)link.Attribute("from")), row.Record.GetAttributeValue<object>((string)link.Attribute("to"))) && Matches(l, Filter(link.Element("filter"))))
+                    .Where(l => l.LogicalName == linkName && Same(l.GetAttributeValue<object>((string)link.Attribute("from")), row.Record.GetAttributeValue<object>((string)link.Attribute("to"))) && Matches(l, linkFilter))
                     .Select(l =>
                     {
                         Entity result = Project(row.Result, null);
