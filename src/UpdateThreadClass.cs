@@ -13,6 +13,7 @@ using Microsoft.Xrm.Sdk.Query;
 using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Metadata;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Windows.Forms.VisualStyles;
 using System.Security.Cryptography;
 
@@ -29,7 +30,8 @@ namespace BingMapsUpdateTool
         private IOrganizationService _thrdServ;
         private Entity _config;
         private string _bingId;
-        private Dictionary<string, PicklistAttributeMetadata> _pklData;
+        // Records run in parallel, so the option set cache is shared by several threads.
+        private ConcurrentDictionary<string, PicklistAttributeMetadata> _pklData;
 
         //Variables to store data
         string _geoName;
@@ -111,7 +113,7 @@ namespace BingMapsUpdateTool
                                 {
                                     string log = GeocodeRecord(entityName, entity);
 
-                                    updated++;
+                                    Interlocked.Increment(ref updated);
 
                                     _thrdForm.txtLog.Invoke(new frmUpdate.AddTextLine(_thrdForm.AddText), new object[] { log });
                                     _thrdForm.lblUpdated.Invoke(new frmUpdate.AddTextLine(_thrdForm.UpdateCounter), new object[] { updated.ToString() + " / " + total.ToString() });
@@ -353,7 +355,11 @@ namespace BingMapsUpdateTool
                 // when the lookup fails, and then no filter or step will match.
                 return resEntity.EntityMetadata.ObjectTypeCode.Value;
             }
-            catch (Exception) { return 0; }
+            catch (Exception ex)
+            {
+                _thrdForm.txtLog.Invoke(new frmUpdate.AddTextLine(_thrdForm.AddText), new object[] { "\r\nAbfrage der Metadaten ist fehlgeschlagen:\r\n" + ex.Message });
+                return 0;
+            }
         }
 
         /// <summary>
@@ -375,7 +381,7 @@ namespace BingMapsUpdateTool
 
                 if (_pklData == null)
                 {
-                    _pklData = new Dictionary<string, PicklistAttributeMetadata>();
+                    _pklData = new ConcurrentDictionary<string, PicklistAttributeMetadata>();
                 }
 
                 if (_pklData.ContainsKey(pklKey))
@@ -404,7 +410,7 @@ namespace BingMapsUpdateTool
 
                     if (!_pklData.ContainsKey(pklKey))
                     {
-                        _pklData.Add(pklKey, retrieveAttributMetadata);
+                        _pklData.TryAdd(pklKey, retrieveAttributMetadata);
                     }
                 }
 
@@ -853,7 +859,7 @@ namespace BingMapsUpdateTool
                 registerNewStep["configuration"] = null;
                 // Both the event handler and plugintypeid point to the plugin type found by the
                 // first query.
-                registerNewStep["eventhandler"] = new EntityReference("pluginassembly", (Guid)rec["plugintypeid"]);
+                registerNewStep["eventhandler"] = new EntityReference("plugintype", (Guid)rec["plugintypeid"]);
                 registerNewStep["name"] = "LockModifiedOnStep";
 
                 OptionSetValue op = new OptionSetValue();
@@ -862,7 +868,7 @@ namespace BingMapsUpdateTool
                 registerNewStep["rank"] = 1;
 
                 EntityReference er = new EntityReference();
-                er.LogicalName = "sdkmessagefilter";
+                er.LogicalName = "plugintype";
                 er.Id = (Guid)rec["plugintypeid"];
 
                 registerNewStep["plugintypeid"] = er;

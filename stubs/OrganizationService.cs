@@ -83,13 +83,16 @@ namespace ServerStandIns
                 ?? throw Fault(entityName + " With Id = " + id + " Does Not Exist");
         }
 
-        // A write naming an attribute that the entity's metadata does not list is refused.
+        // A write naming an attribute that the entity's metadata does not list, or referring to a
+        // record that does not exist, is refused.
         private void Check(Entity target)
         {
             string[] attributes = ((string)Meta(target.LogicalName).Attribute("attributes") ?? "").Split(',');
             foreach (string name in target.Attributes.Keys)
                 if (attributes[0] != "" && name != Key(target.LogicalName) && !attributes.Contains(name))
                     throw Fault("'" + target.LogicalName + "' entity doesn't contain attribute with Name = '" + name + "'.");
+            foreach (EntityReference reference in target.Attributes.Values.OfType<EntityReference>())
+                Find(reference.LogicalName, reference.Id);
         }
 
         private static void Merge(Entity record, Entity changes)
