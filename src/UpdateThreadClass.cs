@@ -607,7 +607,7 @@ namespace BingMapsUpdateTool
                     // This indexes the first result directly, so a missing configuration record
                     // throws and is reported through the catch below as null.
                     Entity entity = collection.Entities[0];
-                    bingId = entity.Attributes.Contains("donau_value_str") ? ((object)entity["donau_value_str"]).ToString() : "";
+                    bingId = entity.Attributes.Contains("donau_value_str") ? entity["donau_value_str"].ToString() : "";
                 }
 
                 if (string.IsNullOrEmpty(bingId))
