@@ -644,21 +644,21 @@ namespace BingMapsUpdateTool
             string postalVal = string.Empty;
             string cityVal = string.Empty;
             string countryVal = string.Empty;
-            string requestUrl = string.Empty;
+            string address = string.Empty;
 
             streetVal = this.GetAttributeValue(this._geoStreetType, this._geoStreet, geoEntity);
             postalVal = this.GetAttributeValue(this._geoPostalType, this._geoPostal, geoEntity);
             cityVal = this.GetAttributeValue(this._geoCityType, this._geoCity, geoEntity);
             countryVal = this.GetAttributeValue(this._geoCountryType, this._geoCountry, geoEntity);
 
-            requestUrl = streetVal + " " + postalVal + " " + cityVal + " " + countryVal;
+            address = streetVal + " " + postalVal + " " + cityVal + " " + countryVal;
             bingId = this.GetBingId();
 
             if (!string.IsNullOrEmpty(bingId))
             {
                 // The address is URL-escaped and the response is requested as XML ("o=xml"), which
                 // the tag lookups below depend on.
-                string requestedUrl = System.Configuration.ConfigurationManager.AppSettings["BingMapsRestUrl"] + "?q=" + Uri.EscapeDataString(requestUrl) + "&o=xml&key=" + bingId;
+                string requestedUrl = System.Configuration.ConfigurationManager.AppSettings["BingMapsRestUrl"] + "?q=" + Uri.EscapeDataString(address) + "&o=xml&key=" + bingId;
 
                 xml.Load(requestedUrl);
 
@@ -697,7 +697,7 @@ namespace BingMapsUpdateTool
                         }
                         else
                         {
-                            log += Environment.NewLine + "Vorgang abgebrochen:\r\nAdresse " + requestUrl + " konnte nicht gefunden werden.";
+                            log += Environment.NewLine + "Vorgang abgebrochen:\r\nAdresse " + address + " konnte nicht gefunden werden.";
                         }
                     }
                     else
@@ -705,13 +705,13 @@ namespace BingMapsUpdateTool
                         // Each detail falls back to an empty string when its element is absent, so
                         // the log line is always complete.
                         string statusDesc = xml.GetElementsByTagName("StatusDescription").Count > 0 ? xml.GetElementsByTagName("StatusDescription")[0].InnerText : "";
-                        string authenticationStatusCode = xml.GetElementsByTagName("AuthenticationResultCode").Count > 0 ? xml.GetElementsByTagName("AuthenticationResultCode")[0].InnerText : "";
+                        string authenticationResultCode = xml.GetElementsByTagName("AuthenticationResultCode").Count > 0 ? xml.GetElementsByTagName("AuthenticationResultCode")[0].InnerText : "";
                         string message = xml.GetElementsByTagName("string").Count > 0 ? xml.GetElementsByTagName("string")[0].InnerText : "";
 
                         log += Environment.NewLine + "Vorgang abgebrochen:\r\nEs ist ein Fehler beim LocationRequest aufgtreten." +
                             Environment.NewLine + "StatusCode: " + statusCode + 
                             Environment.NewLine + "StatusDescription: " + statusDesc + 
-                            Environment.NewLine + "AuthenticationResultCode: " + authenticationStatusCode + 
+                            Environment.NewLine + "AuthenticationResultCode: " + authenticationResultCode + 
                             Environment.NewLine + "Message: " + message;
                     }
                 }
