@@ -11,7 +11,7 @@ using Xunit;
 
 namespace BingMapsUpdateTool.Tests
 {
-    // One test a job, run through the main window against the stand-ins.
+    // What the tool does, one test each, run through the main window against the stand-ins.
     public class JobTests : IDisposable
     {
         private readonly Session _session = new Session();

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace BingMapsUpdateTool.Tests
 {
-    // The rules and error paths that the jobs rest on.
+    // The rules and error paths that the updates rest on.
     public class RuleTests : IDisposable
     {
         private readonly Session _session = new Session();
