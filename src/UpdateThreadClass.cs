@@ -408,10 +408,7 @@ namespace BingMapsUpdateTool
                         _pklData.Clear();
                     }
 
-                    if (!_pklData.ContainsKey(pklKey))
-                    {
-                        _pklData.TryAdd(pklKey, retrieveAttributMetadata);
-                    }
+                    _pklData.TryAdd(pklKey, retrieveAttributMetadata);
                 }
 
                 // Match Value
